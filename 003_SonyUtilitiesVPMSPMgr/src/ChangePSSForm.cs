@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using Sony.Utilities.VPM.SPMDam;
 using Sony.Utilities.VPM.SPMCommon;
+using Sony.Utilities.Presentation.ResourceManager;
 
 namespace Sony.Utilities.VPM.SPMgr
 {

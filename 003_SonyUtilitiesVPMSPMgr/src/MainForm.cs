@@ -10,7 +10,6 @@ using Sony.Utilities.VPM.CommonMsgDef;
 using Sony.Utilities.Presentation.ResourceManager;
 using Sony.Utilities.Controlling.RegistryMonitor;
 using Sony.Utilities.VPM.SPMDrv;
-using Sony.Utilities.VPM.PowerObjectManager;
 
 using Microsoft.Win32;
 using System.Diagnostics;
@@ -25,6 +24,12 @@ namespace Sony.Utilities.VPM.SPMgr
     /// </summary>
     public class MainForm : Form
     {
+        [DllImport("kernel32.dll")]
+        private static extern bool ProcessIdToSessionId(uint dwProcessId, out uint pSessionId);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool SetProcessWorkingSetSize(IntPtr hProcess, IntPtr dwMinimumWorkingSetSize, IntPtr dwMaximumWorkingSetSize);
+
         private IContainer components = null;
 
         public MainForm()
@@ -83,9 +88,12 @@ namespace Sony.Utilities.VPM.SPMgr
             this.Hide();
 
             Process currentProc = Process.GetCurrentProcess();
+            uint sessionId = 0;
             // Session 0 has no interactive desktop, so the helper closes itself there before
-            // touching PSSManager.
-            if (0 == currentProc.SessionId)
+            // touching PSSManager. The session is asked of Windows, as Process.SessionId does
+            // where it is implemented.
+            ProcessIdToSessionId((uint)currentProc.Id, out sessionId);
+            if (0 == sessionId)
             {
                 Close();
                 return;
@@ -121,12 +129,11 @@ namespace Sony.Utilities.VPM.SPMgr
         void Application_Idle(object sender, EventArgs e)
         {
             Process currentProc = Process.GetCurrentProcess();
-            // 5242880 is 5 × 1024 × 1024 bytes. Re-assigning MaxWorkingSet goes through
-            // SetProcessWorkingSetSize so Windows may trim pages. It repeats on every idle tick
-            // while the set stays above 5 MiB.
+            // 5242880 is 5 × 1024 × 1024 bytes. SetProcessWorkingSetSize with -1 and -1 lets
+            // Windows trim pages. It repeats on every idle tick while the set stays above 5 MiB.
             if (currentProc.WorkingSet64 > MAX_MEMORYSIZE)
             {
-                currentProc.MaxWorkingSet = currentProc.MaxWorkingSet;
+                SetProcessWorkingSetSize(currentProc.Handle, (IntPtr)(-1), (IntPtr)(-1));
             }
         }
         private void RegMonPowerSchemes_RegChanged(object sender, EventArgs e)

@@ -9,7 +9,6 @@ using System.Drawing;
 using Sony.Utilities.Presentation.ResourceManager;
 using Sony.Utilities.Controlling.RegistryMonitor;
 using Sony.Utilities.VPM.SPMDrv;
-using Sony.Utilities.VPM.PowerObjectManager;
 using Sony.Utilities.VPM.SPMDam;
 using Sony.Utilities.SSL;
 namespace Sony.Utilities.VPM.SPMgr

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Diagnostics;
 using Sony.Utilities.VPM.SPMCommon;
+using Sony.Utilities.Presentation.ResourceManager;
 
 namespace Sony.Utilities.VPM.SPMgr
 {
