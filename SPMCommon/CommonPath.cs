@@ -14,11 +14,11 @@ namespace Sony.Utilities.VPM.SPMCommon
         public const string CFG_FOLDER_VARIABLE = "SPM_CONFIG_FOLDER";
 
         /// <summary>
-        /// The folder of the programs, which is the folder of this library.
+        /// The folder of the programs, with its trailing separator.
         /// </summary>
         public static string SPMPath
         {
-            get { return Path.GetDirectoryName(typeof(CommonPath).Assembly.Location); }
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
         }
 
         public static string SPMDamPath
