@@ -83,6 +83,31 @@ namespace SPM.Tests
         }
 
         [Fact]
+        public void ColourDepthChangeReachesTheMainWindowAsABalloon()
+        {
+            // On battery, power saver sets 16 bits; the result is posted to the main window.
+            Machine.Reset(Machine.BALANCED, 0, "MachineID=1");
+            using (MainForm mainForm = Start())
+            {
+                Machine.SetScheme(Machine.POWER_SAVER);
+                PSSManager.RefreshActiveScheme(0, 0);
+                string text = ResourceLoader.GetString(StringTable.IDS_BALLOON_BPP_CHANGETO16);
+                Assert.True(Machine.WaitFor(delegate
+                {
+                    foreach (Form form in Application.OpenForms)
+                    {
+                        if (form.Text == text)
+                        {
+                            return true;
+                        }
+                    }
+                    return false;
+                }));
+                mainForm.Close();
+            }
+        }
+
+        [Fact]
         public void ClearFlagUndoesTheBootCommandsAndDeletesTheConfigFolder()
         {
             Machine.Reset(Machine.POWER_SAVER, 1, ILINK + "=0", MODEM + "=0", OPTICAL + "=0");
@@ -146,8 +171,8 @@ namespace SPM.Tests
                 commander.ExecCommand(info);
             }
             commander.CommandEnd -= handler;
-            Assert.Equal(new[] { CommandResult.SRESULT_POPUP_INFORM, CommandResult.Success, CommandResult.SRESULT_POPUP_WARNING,
-                CommandResult.SRESULT_OPT_BUSY, CommandResult.Success, CommandResult.Fail }, results.ToArray());
+            Assert.Equal(new[] { CommandResult.SRESULT_POPUP_INFORM, CommandResult.SRESULT_GENERAL, CommandResult.SRESULT_POPUP_WARNING,
+                CommandResult.SRESULT_OPT_BUSY, CommandResult.SRESULT_GENERAL, CommandResult.SRESULT_GENERAL }, results.ToArray());
             Assert.Equal("1", Machine.State(OPTICAL));
         }
         [Fact]
@@ -180,6 +205,11 @@ namespace SPM.Tests
                 Assert.Equal(CommandResult.SRESULT_OPT_OFF, tray.IconState);
                 Assert.Equal(ResourceLoader.GetString(StringTable.IDS_TRAYICON_OPT_ITEM_POWER_ON), powerItem.Text);
                 Assert.Contains("setting|ShowOpticalDlg|0", File.ReadAllLines(Machine.DataPath));
+
+                // A colour-depth refresh runs no drive command and leaves the icon off.
+                PSSManager.RefreshActiveScheme(4, 0);
+                Assert.Equal(CommandResult.SRESULT_OPT_OFF, tray.IconState);
+                Assert.Equal(ResourceLoader.GetString(StringTable.IDS_TRAYICON_OPT_ITEM_POWER_ON), powerItem.Text);
 
                 // Turning it on again asks nothing.
                 powerItem.PerformClick();

@@ -66,15 +66,15 @@ namespace Sony.Utilities.VPM.SPMDrv
         /// <summary>
         /// Flag 2 turns the device off and 3 on; any other flag applies the command's value. The
         /// optical drive ends in an OPT result (BUSY when it is in use and stays on), a colour depth
-        /// that changes in a popup result (WARNING for 32 bits, INFORM for 16), the rest in
-        /// Success or Fail.
+        /// that changes in a popup result (WARNING for 32 bits, INFORM for 16), every other command
+        /// and every other failure in SRESULT_GENERAL, which leaves the tray icon alone.
         /// </summary>
         private static CommandResult Apply(CommandInfo command)
         {
             BravafenUtilsSingleton pWrapper = BravafenUtilsSingleton.Instance;
             if (null == pWrapper)
             {
-                return CommandResult.Fail;
+                return CommandResult.SRESULT_GENERAL;
             }
             uint value = command.Flag == FLAG_POWER_OFF ? 0 : command.Flag == FLAG_POWER_ON ? 1 : command.Value;
             if (Enum.IsDefined(typeof(SuCallVideoTypeEnum), command.Device))
@@ -85,7 +85,7 @@ namespace Sony.Utilities.VPM.SPMDrv
             bool bRet = pWrapper.SuCallPowerSaving(device, SuPSCallTypeEnum.SU_PS_HW_STATUS_CHANGE_SET, ref value);
             if (device != SuPSDevTypeEnum.SU_OPTICAL_DEVICE)
             {
-                return bRet ? CommandResult.Success : CommandResult.Fail;
+                return CommandResult.SRESULT_GENERAL;
             }
             if (!bRet)
             {
@@ -104,23 +104,16 @@ namespace Sony.Utilities.VPM.SPMDrv
                 // Only a colour depth that changes is announced.
                 if (bColorDepth)
                 {
-                    if (!pWrapper.SuCallVideo(SuCallVideoTypeEnum.SU_VIDEO_COLOR_DEPTH_GET, buffer, ref size))
+                    if (!pWrapper.SuCallVideo(SuCallVideoTypeEnum.SU_VIDEO_COLOR_DEPTH_GET, buffer, ref size) ||
+                        (uint)Marshal.ReadInt32(buffer) == value)
                     {
-                        return CommandResult.Fail;
-                    }
-                    if ((uint)Marshal.ReadInt32(buffer) == value)
-                    {
-                        return CommandResult.Success;
+                        return CommandResult.SRESULT_GENERAL;
                     }
                 }
                 Marshal.WriteInt32(buffer, (int)value);
-                if (!pWrapper.SuCallVideo(callType, buffer, ref size))
+                if (!pWrapper.SuCallVideo(callType, buffer, ref size) || !bColorDepth)
                 {
-                    return CommandResult.Fail;
-                }
-                if (!bColorDepth)
-                {
-                    return CommandResult.Success;
+                    return CommandResult.SRESULT_GENERAL;
                 }
                 return value == 32 ? CommandResult.SRESULT_POPUP_WARNING : CommandResult.SRESULT_POPUP_INFORM;
             }
