@@ -3,7 +3,8 @@
  * The App.config dllmaps point kernel32, user32, advapi32, wtsapi32 and powrprof here.
  * The registry is the one Mono keeps in files: $MONO_REGISTRY_PATH (else /etc/mono/registry),
  * LocalMachine/<key folders in lower case>/values.xml. Windows are Mono's own, so the window
- * calls find no Win32 window, as on a desktop without one, except the shell's desktop chain.
+ * calls find no Win32 window, as on a desktop without one, except the shell's desktop chain;
+ * PostMessage posts to a Mono window as Mono's Windows Forms does, through the X server.
  */
 #include <ctype.h>
 #include <limits.h>
@@ -17,6 +18,7 @@
 #include <sys/stat.h>
 #include <sys/wait.h>
 #include <unistd.h>
+#include <X11/Xlib.h>
 
 typedef int BOOL;
 typedef uint32_t DWORD;
@@ -278,7 +280,26 @@ unsigned int RegisterWindowMessage(const char *name)
     return 0xC000 + registeredCount++;
 }
 
-BOOL PostMessage(HANDLE window, unsigned int message, intptr_t wParam, intptr_t lParam) { return 0; }
+/* Mono's Windows Forms reads a client message of type _SWF_PostMessageAtom as a posted message. */
+BOOL PostMessage(HANDLE window, unsigned int message, intptr_t wParam, intptr_t lParam)
+{
+    Display *display = window ? XOpenDisplay(NULL) : NULL;
+    if (!display)
+        return 0;
+    XEvent event;
+    memset(&event, 0, sizeof event);
+    event.xclient.type = ClientMessage;
+    event.xclient.window = (Window)window;
+    event.xclient.message_type = XInternAtom(display, "_SWF_PostMessageAtom", False);
+    event.xclient.format = 32;
+    event.xclient.data.l[0] = (long)window;
+    event.xclient.data.l[1] = message;
+    event.xclient.data.l[2] = wParam;
+    event.xclient.data.l[3] = lParam;
+    BOOL sent = XSendEvent(display, (Window)window, False, NoEventMask, &event) != 0;
+    XCloseDisplay(display);
+    return sent;
+}
 HANDLE FindWindow(const char *className, const char *windowName) { return NULL; }
 BOOL ShowWindowAsync(HANDLE window, int command) { return 0; }
 BOOL SetForegroundWindow(HANDLE window) { return 0; }

@@ -7,8 +7,8 @@ using Sony.Utilities.VPM.SPMgr;
 namespace Sony.Utilities.Controlling.RegistryMonitor
 {
     /// <summary>
-    /// Raises RegChanged, on its own thread, each time a value or subkey of a key under
-    /// HKEY_LOCAL_MACHINE changes, by whichever process.
+    /// Raises RegChanged, on the thread that started it (the window's, which its handlers touch),
+    /// each time a value or subkey of a key under HKEY_LOCAL_MACHINE changes, by whichever process.
     /// </summary>
     public class RegistryMonitor : IDisposable
     {
@@ -27,6 +27,7 @@ namespace Sony.Utilities.Controlling.RegistryMonitor
         private string m_SubKey;
         private IntPtr m_Key = IntPtr.Zero;
         private Thread m_Thread;
+        private SynchronizationContext m_Context;
 
         public event EventHandler RegChanged;
 
@@ -42,6 +43,7 @@ namespace Sony.Utilities.Controlling.RegistryMonitor
         {
             if (m_Thread == null && 0 == RegOpenKeyEx(HKEY_LOCAL_MACHINE, m_SubKey, 0, KEY_NOTIFY, out m_Key))
             {
+                m_Context = SynchronizationContext.Current ?? new SynchronizationContext();
                 m_Thread = new Thread(new ParameterizedThreadStart(MonitorThread));
                 m_Thread.IsBackground = true;
                 m_Thread.Start(m_Key);
@@ -59,7 +61,7 @@ namespace Sony.Utilities.Controlling.RegistryMonitor
                 EventHandler handler = RegChanged;
                 if (handler != null)
                 {
-                    handler(this, EventArgs.Empty);
+                    m_Context.Post(delegate { handler(this, EventArgs.Empty); }, null);
                 }
             }
         }
