@@ -227,6 +227,9 @@ namespace SPM.Tests
                 tray.IconState = CommandResult.SRESULT_GENERAL;
                 Assert.Equal(CommandResult.SRESULT_GENERAL, tray.IconState);
                 Assert.Equal(ResourceLoader.GetString(StringTable.IDS_TRAYICON_OPT_ITEM_POWER_OFF), powerItem.Text);
+
+                // "Power settings..." opens the power options through RunDLL32.
+                ((MenuItem)typeof(OptTrayIcon).GetField("m_PowerSettingsMenuItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray)).PerformClick();
                 mainForm.Close();
             }
         }
