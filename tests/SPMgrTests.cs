@@ -108,6 +108,20 @@ namespace SPM.Tests
         }
 
         [Fact]
+        public void ShutdownSignalClosesTheMainWindow()
+        {
+            // ObserveApp's thread calls Program back when /HaltAll signals; the message closes the window.
+            Machine.Reset(Machine.BALANCED, 1, "MachineID=1");
+            using (MainForm mainForm = Start())
+            {
+                Program program = new Program();
+                program.MainWndHandle = mainForm.Handle;
+                program.OnObserveAppShutdownAll();
+                Assert.True(Machine.WaitFor(delegate { return !mainForm.Visible; }));
+            }
+        }
+
+        [Fact]
         public void ClearFlagUndoesTheBootCommandsAndDeletesTheConfigFolder()
         {
             Machine.Reset(Machine.POWER_SAVER, 1, ILINK + "=0", MODEM + "=0", OPTICAL + "=0");
