@@ -116,8 +116,22 @@ namespace SPM.Tests
             {
                 Program program = new Program();
                 program.MainWndHandle = mainForm.Handle;
-                program.OnObserveAppShutdownAll();
+                // Mono makes no named events, so unnamed ones take their place.
+                ObserveApp observe = (ObserveApp)typeof(Program).GetField("m_ObserveApp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(program);
+                typeof(ObserveApp).GetField("m_EventShutdownUser", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(observe, new System.Threading.ManualResetEvent(false));
+                typeof(ObserveApp).GetField("m_EventShutdownAll", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(observe, new System.Threading.ManualResetEvent(false));
+                observe.SetCallbackHandle(program);
+
+                // A shutdown asked for before the watch is not seen by it, and a second start of the
+                // watch still passes a shutdown on.
+                observe.ShutdownOnAllSession();
+                program.EnableActiveApp(true);
+                System.Threading.Thread first = (System.Threading.Thread)typeof(ObserveApp).GetField("m_ThreadObservation", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(observe);
+                Assert.False(first.Join(500));
+                program.EnableActiveApp(true);
+                observe.ShutdownOnAllSession();
                 Assert.True(Machine.WaitFor(delegate { return !mainForm.Visible; }));
+                observe.Dispose();
             }
         }
 
@@ -267,6 +281,23 @@ namespace SPM.Tests
             {
                 notice.Show();
                 Assert.True(notice.IsDisposed);
+            }
+        }
+
+        [Fact]
+        public void LeavingPowerSaverClosesItsNotice()
+        {
+            // Plugged in on machine 19763, power saver turns i.LINK, the PC Card slot and the modem off.
+            Machine.Reset(Machine.BALANCED, 1);
+            using (MainForm mainForm = Start())
+            {
+                FieldInfo noticeField = typeof(PSSManager).GetField("m_ChangePSSForm", BindingFlags.NonPublic | BindingFlags.Static);
+                Machine.SetScheme(Machine.POWER_SAVER);
+                Assert.True(Machine.WaitFor(delegate { Form shown = (Form)noticeField.GetValue(null); return shown != null && shown.Visible; }));
+                ChangePSSForm notice = (ChangePSSForm)noticeField.GetValue(null);
+                Machine.SetScheme(Machine.BALANCED);
+                Assert.True(Machine.WaitFor(delegate { return !notice.Visible; }));
+                mainForm.Close();
             }
         }
     }

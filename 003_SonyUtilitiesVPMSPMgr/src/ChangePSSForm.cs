@@ -80,12 +80,18 @@ namespace Sony.Utilities.VPM.SPMgr
         /// </summary>
         private int ScaleX(int x)
         {
-            return PSSManager.MulDiv(x,(int)this.CreateGraphics().DpiX, 96);
+            using (Graphics graphics = this.CreateGraphics())
+            {
+                return PSSManager.MulDiv(x, (int)graphics.DpiX, 96);
+            }
         }
 
         private int ScaleY(int y)
         {
-            return PSSManager.MulDiv(y, (int)this.CreateGraphics().DpiY,96);
+            using (Graphics graphics = this.CreateGraphics())
+            {
+                return PSSManager.MulDiv(y, (int)graphics.DpiY, 96);
+            }
         }
 
         private void InitializeComponent()

@@ -207,6 +207,13 @@ namespace Sony.Utilities.VPM.SPMgr
                 powerStateUpdate = EjectCDProcessing;
                 isOK = false;
             }
+            finally
+            {
+                if (baseRegKey != null)
+                {
+                    baseRegKey.Close();
+                }
+            }
             return isOK;
         }
 

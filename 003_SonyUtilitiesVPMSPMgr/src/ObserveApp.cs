@@ -94,6 +94,9 @@ namespace Sony.Utilities.VPM.SPMgr
         private const string OBSRV_APP_KEY_EVENT_SHUTDOWN_ALL = "Global\\{0}-Shutdown-All";
 
         private const int OBSRV_APP_TIME_OUT_THREAD_EXIT = 2;
+        // SYSTEM and the administrators have all access; the interactive users and the owner may
+        // wait and signal, but not change the object's security.
+        private const string OBSRV_APP_SDDL = "D:(A;;GA;;;SY)(A;;GA;;;BA)(A;;0x00100003;;;IU)(A;;0x00100003;;;OW)";
         #endregion private define
         #region private variable
         private bool disposed = false;
@@ -150,6 +153,16 @@ namespace Sony.Utilities.VPM.SPMgr
             try
             {
                 ThreadObservationTerminate();
+                // The shutdown events are manual-reset: one set before this watch began is not
+                // seen by it.
+                if (m_EventShutdownUser != null)
+                {
+                    m_EventShutdownUser.Reset();
+                }
+                if (m_EventShutdownAll != null)
+                {
+                    m_EventShutdownAll.Reset();
+                }
 
                 m_EventExitThread = new EventWaitHandle(false, EventResetMode.ManualReset);
                 m_ThreadObservation = new Thread(new ParameterizedThreadStart(ThreadObservationFunc));
@@ -198,9 +211,7 @@ namespace Sony.Utilities.VPM.SPMgr
                         }
                         break;
                     case 2:
-                        ThreadObservationTerminate();
-                        EnableAcitveApp(false);
-                        Dispose();
+                        // Whoever set the exit event releases the rest itself.
                         break;
                     default:
                         break;
@@ -235,9 +246,8 @@ namespace Sony.Utilities.VPM.SPMgr
                 if (m_ThreadObservation != null)
                 {
                     m_EventExitThread.Set();
-                    int waitRes;
-                    waitRes = WaitHandle.WaitAny(new WaitHandle[] { m_EventExitThread }, new TimeSpan(0, 0, OBSRV_APP_TIME_OUT_THREAD_EXIT), false);
-                    if (waitRes == (int)WaitHandle.WaitTimeout)
+                    // The watcher itself, ending through here, does not wait for its own end.
+                    if (m_ThreadObservation != Thread.CurrentThread && !m_ThreadObservation.Join(new TimeSpan(0, 0, OBSRV_APP_TIME_OUT_THREAD_EXIT)))
                     {
                         bRes = false;
                         m_ThreadObservation.Abort();
@@ -340,7 +350,7 @@ namespace Sony.Utilities.VPM.SPMgr
 
                     if (handle.IsInvalid)
                     {
-                        handle = OpenMutex((uint)SyncObjectAccess.MUTEX_MODIFY_STATE, false, name);
+                        handle = OpenMutex((uint)(SyncObjectAccess.MUTEX_MODIFY_STATE | SyncObjectAccess.SYNCHRONIZE), false, name);
 
                         createdNew = false;
 
@@ -362,7 +372,7 @@ namespace Sony.Utilities.VPM.SPMgr
                 if (secAttrHandle != IntPtr.Zero)
                 {
 
-                    IntPtr pSecDesc = (IntPtr)Marshal.ReadInt32(secAttrHandle,
+                    IntPtr pSecDesc = Marshal.ReadIntPtr(secAttrHandle,
                         (int)Marshal.OffsetOf(typeof(SECURITY_ATTRIBUTES), "lpSecurityDescriptor"));
 
                     if (pSecDesc != IntPtr.Zero)
@@ -405,7 +415,7 @@ namespace Sony.Utilities.VPM.SPMgr
 
                     if (handle.IsInvalid)
                     {
-                        handle = OpenEvent((uint)SyncObjectAccess.EVENT_MODIFY_STATE, false, name);
+                        handle = OpenEvent((uint)(SyncObjectAccess.EVENT_MODIFY_STATE | SyncObjectAccess.SYNCHRONIZE), false, name);
 
                         createdNew = false;
 
@@ -425,7 +435,7 @@ namespace Sony.Utilities.VPM.SPMgr
             {
                 if (secAttrHandle != IntPtr.Zero)
                 {
-                    IntPtr pSecDesc = (IntPtr)Marshal.ReadInt32(secAttrHandle,
+                    IntPtr pSecDesc = Marshal.ReadIntPtr(secAttrHandle,
                         (int)Marshal.OffsetOf(typeof(SECURITY_ATTRIBUTES), "lpSecurityDescriptor"));
                     if (pSecDesc != IntPtr.Zero)
                     {
@@ -466,8 +476,14 @@ namespace Sony.Utilities.VPM.SPMgr
                 }
 
                 //ref http://msdn.microsoft.com/en-us/library/aa379577(VS.85).aspx
-                //If this parameter is NULL, a NULL DACL is assigned to the security descriptor, which allows all access to the object.
-                bRes = SetSecurityDescriptorDacl(ref sd, true, IntPtr.Zero, false);
+                //The DACL follows the descriptor in one block, freed with it.
+                RawAcl dacl = new RawSecurityDescriptor(OBSRV_APP_SDDL).DiscretionaryAcl;
+                byte[] daclBytes = new byte[dacl.BinaryLength];
+                dacl.GetBinaryForm(daclBytes, 0);
+                psd = Marshal.AllocHGlobal(Marshal.SizeOf(sd) + daclBytes.Length);
+                IntPtr pDacl = new IntPtr(psd.ToInt64() + Marshal.SizeOf(sd));
+                Marshal.Copy(daclBytes, 0, pDacl, daclBytes.Length);
+                bRes = SetSecurityDescriptorDacl(ref sd, true, pDacl, false);
                 if (!bRes)
                 {
                     err = Marshal.GetLastWin32Error();
@@ -481,8 +497,6 @@ namespace Sony.Utilities.VPM.SPMgr
 
                 sa.bInheritHandle = 1;
 
-
-                psd = Marshal.AllocHGlobal((IntPtr)Marshal.SizeOf(sd));
 
                 Marshal.StructureToPtr(sd, psd, false);
 
@@ -522,6 +536,7 @@ namespace Sony.Utilities.VPM.SPMgr
                 createMutex = Mutex.OpenExisting(etrString, MutexRights.Modify | MutexRights.Synchronize);
                 if (createMutex != null)
                 {
+                    createMutex.Close();
                     bRet = true;
                 }
                 else
@@ -556,6 +571,7 @@ namespace Sony.Utilities.VPM.SPMgr
                 createMutex = Mutex.OpenExisting(etrString, MutexRights.Modify | MutexRights.Synchronize);
                 if (createMutex != null)
                 {
+                    createMutex.Close();
                     bRet = true;
                 }
                 else

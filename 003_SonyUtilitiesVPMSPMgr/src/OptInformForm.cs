@@ -97,12 +97,18 @@ namespace Sony.Utilities.VPM.SPMgr
         /// </summary>
         private int ScaleX(int x)
         {
-            return PSSManager.MulDiv(x, (int)CreateGraphics().DpiX, 96);
+            using (Graphics graphics = CreateGraphics())
+            {
+                return PSSManager.MulDiv(x, (int)graphics.DpiX, 96);
+            }
         }
 
         private int ScaleY(int y)
         {
-            return PSSManager.MulDiv(y, (int)CreateGraphics().DpiY, 96);
+            using (Graphics graphics = CreateGraphics())
+            {
+                return PSSManager.MulDiv(y, (int)graphics.DpiY, 96);
+            }
         }
 
         private void OptInformForm_Load(object sender, EventArgs e)

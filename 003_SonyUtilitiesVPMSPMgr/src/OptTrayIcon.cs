@@ -85,6 +85,7 @@ namespace Sony.Utilities.VPM.SPMgr
 
             m_PowerOnIcon.Dispose();
             m_PowerOffIcon.Dispose();
+            m_NotifyIconTimer.Dispose();
         }
 
 
@@ -276,7 +277,6 @@ namespace Sony.Utilities.VPM.SPMgr
             {
                 ret = true;
             }
-            CloseHandle(hwndDesktop);
             hwndDesktop = IntPtr.Zero;
             return ret;
         }

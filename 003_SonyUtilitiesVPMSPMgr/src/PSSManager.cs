@@ -390,6 +390,7 @@ namespace Sony.Utilities.VPM.SPMgr
                 if (!m_ChangePSSForm.IsDisposed)
                 {
                     m_ChangePSSForm.ShowDialog();
+                    m_ChangePSSForm.Dispose();
                 }
 
             }
@@ -424,16 +425,17 @@ namespace Sony.Utilities.VPM.SPMgr
                         // A new thread per notice keeps the main form responsive while the modal
                         // notice waits; the previous scheme GUID is passed in.
                         m_PSSFormThread = new Thread(new ParameterizedThreadStart(ShowPSSFormFunc));
+                        m_PSSFormThread.IsBackground = true;
                         m_PSSFormThread.Start(m_LastGuid);
 
                     }
                     else
                     {
-                        // Leaving power saver closes any notice still showing. This Dispose runs
-                        // on the calling thread, not through Invoke.
+                        // Leaving power saver closes any notice still showing, on the notice's own
+                        // thread through Invoke.
                         if (null != m_ChangePSSForm && !m_ChangePSSForm.IsDisposed)
                         {
-                            m_ChangePSSForm.Dispose();
+                            m_ChangePSSForm.Invoke(new PSSChangeHandler(ClosePSSFormFunc));
                         }
                     }
 

@@ -39,6 +39,8 @@ namespace Sony.Utilities.VPM.SPMgr
                 Application.SetCompatibleTextRenderingDefault(false);
                 MainForm MainWnd = new MainForm();
                 prog.MainWndHandle = MainWnd.Handle;
+                // The watch starts once the shutdown callbacks have a window to post to.
+                prog.EnableActiveApp(true);
                 Application.Run(MainWnd);
 
                 // アプリケーション終了処理
@@ -113,9 +115,6 @@ namespace Sony.Utilities.VPM.SPMgr
                     {
                         // 多重起動防止イベント登録
                         m_ObserveApp.SetCallbackHandle(this);
-                        // Registered only on the path that runs the form, so the shutdown
-                        // callbacks below have a window to post to.
-                        m_ObserveApp.EnableAcitveApp(true);
                     }
                 }
 
@@ -188,8 +187,8 @@ namespace Sony.Utilities.VPM.SPMgr
         /// </summary>
         public void OnObserveAppShutdownAll()
         {
-            // Both callbacks post the same message; if MainWndHandle is still zero it is posted
-            // with no target window.
+            // Both callbacks post the same message to the main window, whose handle is set before
+            // the watch starts.
             CommonMsg.PostMessage(m_MainWndHandle, 1224u, 0u, 0u);
         }
 
