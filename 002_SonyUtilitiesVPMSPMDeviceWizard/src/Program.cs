@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Security;
 using System.Runtime.InteropServices;
@@ -70,9 +71,17 @@ namespace Sony.Utilities.VPM.SPMDeviceWizard
                 if (process.Id != current.Id)
                 {
                     // This compares this assembly's path, with forward slashes turned into
-                    // backslashes, against this process's own main module, not against the
-                    // candidate process.
-                    if (Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == current.MainModule.FileName)
+                    // backslashes, against the candidate process's main module. A process whose
+                    // module cannot be read, such as another user's, is not taken for this one.
+                    string fileName = string.Empty;
+                    try
+                    {
+                        fileName = process.MainModule.FileName;
+                    }
+                    catch (Win32Exception)
+                    {
+                    }
+                    if (Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == fileName)
                     {
                         //Return the other process instance.  
                         return process;
