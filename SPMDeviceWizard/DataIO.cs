@@ -10,7 +10,7 @@ namespace Sony.Utilities.VPM.SPMDeviceWizard
         /// Set only by Intial. ReadScheme and WriteScheme do nothing until Intial has found a data
         /// manager.
         /// </summary>
-        private bool m_bFlag;
+        private bool m_bInitialized;
 
         private ISPMDataManager m_DamModle;
 
@@ -50,11 +50,11 @@ namespace Sony.Utilities.VPM.SPMDeviceWizard
                 // The order of the IDs follows the dictionary's key enumeration, not any sorted
                 // order.
                 m_FuncParamLst.Keys.CopyTo(retArray, 0);                
-                m_bFlag = true;
+                m_bInitialized = true;
             }
             else
             {
-                m_bFlag = false;
+                m_bInitialized = false;
             }
             return retArray;
         }
@@ -71,7 +71,7 @@ namespace Sony.Utilities.VPM.SPMDeviceWizard
 
         public void ReadScheme(ref Guid schemeGuid)
         {
-            if (m_bFlag == true)
+            if (m_bInitialized == true)
             {                
                 m_DamModle.GetParameter(ref schemeGuid, m_FuncParamLst);
             }
@@ -80,7 +80,7 @@ namespace Sony.Utilities.VPM.SPMDeviceWizard
 
         public void WriteScheme(ref Guid schemeGuid)
         {
-            if (m_bFlag == true)
+            if (m_bInitialized == true)
             {
                 m_DamModle.SetParameter(ref schemeGuid, m_FuncParamLst);
             }

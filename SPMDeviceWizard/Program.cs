@@ -11,7 +11,7 @@ namespace Sony.Utilities.VPM.SPMDeviceWizard
 {
     static class Program
     {
-        private const int WS_SHOWNORMAL = 1;
+        private const int SW_SHOWNORMAL = 1;
 
         [DllImport("User32.dll")]
         static extern bool ShowWindowAsync(IntPtr hWnd, int cmdShow);
@@ -101,7 +101,7 @@ namespace Sony.Utilities.VPM.SPMDeviceWizard
             // hidden, so the window is then looked up by its localized title instead.
             if (instance.MainWindowHandle != IntPtr.Zero)
             {
-                ShowWindowAsync(instance.MainWindowHandle, WS_SHOWNORMAL);
+                ShowWindowAsync(instance.MainWindowHandle, SW_SHOWNORMAL);
                 SetForegroundWindow(instance.MainWindowHandle);
             }
             else
@@ -112,7 +112,7 @@ namespace Sony.Utilities.VPM.SPMDeviceWizard
                 // below receive it.
                 IntPtr ptHwd = FindWindow(null, formTitle);  
 
-                ShowWindowAsync(ptHwd, WS_SHOWNORMAL);
+                ShowWindowAsync(ptHwd, SW_SHOWNORMAL);
                 SetForegroundWindow(ptHwd);  
             }
         }

@@ -162,18 +162,18 @@ namespace Sony.Utilities.VPM.SPMgr
             {
                 // Both reads start from the 0xFFFF sentinel. A missing value leaves it unchanged,
                 // so it never counts as a change.
-                uint tmp = EjectCDProcessing;
-                uint tmp1 = EjectCDProcessing;
+                uint powerStateValue = REGEDIT_VALUE_NONE;
+                uint ejectValue = REGEDIT_VALUE_NONE;
 
-                if (GetPowerStateValue(REGEDIT_POWERSTATE_VALUE, ref tmp) && tmp != m_PowerStateVaule)
+                if (GetPowerStateValue(REGEDIT_POWERSTATE_VALUE, ref powerStateValue) && powerStateValue != m_PowerStateVaule)
                 {
-                    m_PowerStateVaule = tmp;
+                    m_PowerStateVaule = powerStateValue;
                     PSSManager.RefreshOptIconState();
                 }
 
                 // The eject value has no stored baseline. Every settings change while it reads
                 // anything other than 0xFFFF sends another CD-eject notice.
-                if (GetPowerStateValue(REGEDIT_EJECT_VALUE, ref tmp1) && tmp1 != EjectCDProcessing)
+                if (GetPowerStateValue(REGEDIT_EJECT_VALUE, ref ejectValue) && ejectValue != REGEDIT_VALUE_NONE)
                 {
                     PSSManager.RefreshActiveScheme(PBT_EVENT_POWEREVENTNOTIFY, NOTIFY_CDEJECT);
                 }
@@ -204,7 +204,7 @@ namespace Sony.Utilities.VPM.SPMgr
             }
             catch
             {
-                powerStateUpdate = EjectCDProcessing;
+                powerStateUpdate = REGEDIT_VALUE_NONE;
                 isOK = false;
             }
             finally
@@ -259,11 +259,11 @@ namespace Sony.Utilities.VPM.SPMgr
             {
                 if (SUVPM_PROCESSING_WM == m.WParam.ToInt32())
                 {
-                    BravafenUtilsSingleton psDam = BravafenUtilsSingleton.Instance;
-                    if (psDam != null)
+                    BravafenUtilsSingleton pWrapper = BravafenUtilsSingleton.Instance;
+                    if (pWrapper != null)
                     {
                         uint paraIn = (uint)((IntPtr)m.LParam).ToInt32();
-                        bool suRet = psDam.SuCallPowerSaving(SuPSDevTypeEnum.SuPSGeneric, SuPSCallTypeEnum.SuPBTNTypeGet, ref paraIn);
+                        bool suRet = pWrapper.SuCallPowerSaving(SuPSDevTypeEnum.SuPSGeneric, SuPSCallTypeEnum.SuPBTNTypeGet, ref paraIn);
                         if (suRet)
                         {
                             switch (paraIn)
@@ -517,7 +517,7 @@ namespace Sony.Utilities.VPM.SPMgr
         /// Sentinel for "no value read". It seeds both registry reads and the stored power-state
         /// baseline.
         /// </summary>
-        const uint EjectCDProcessing = 0xFFFF;
+        const uint REGEDIT_VALUE_NONE = 0xFFFF;
         const uint WM_INPUTLANGCHANGEREQUEST = 0x0050;
 
         const int WM_SPM_USER = 0x0400;
@@ -543,7 +543,7 @@ namespace Sony.Utilities.VPM.SPMgr
         /// </summary>
         bool m_SessionConnected = true;
         bool m_SessionUnlocked = true;
-        uint m_PowerStateVaule = EjectCDProcessing;
+        uint m_PowerStateVaule = REGEDIT_VALUE_NONE;
         private RegistryMonitor m_RegMonPowerSchemes;
         private Icon m_MainIcon;
         private NotifyIcon m_MainNotifyIcon;

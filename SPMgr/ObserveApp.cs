@@ -113,15 +113,15 @@ namespace Sony.Utilities.VPM.SPMgr
         {
             m_AppKey = appKey;
 
-            string formatString = GetName(OBSRV_APP_KEY_EVENT_SHUTDOWN_USER);
-            if (!formatString.Equals(string.Empty))
+            string name = GetName(OBSRV_APP_KEY_EVENT_SHUTDOWN_USER);
+            if (!name.Equals(string.Empty))
             {
-                m_EventShutdownUser = ObtainAccessableEvent(true, false, formatString);
+                m_EventShutdownUser = ObtainAccessableEvent(true, false, name);
             }
-            formatString = GetName(OBSRV_APP_KEY_EVENT_SHUTDOWN_ALL);
-            if (!formatString.Equals(string.Empty))
+            name = GetName(OBSRV_APP_KEY_EVENT_SHUTDOWN_ALL);
+            if (!name.Equals(string.Empty))
             {
-                m_EventShutdownAll = ObtainAccessableEvent(true, false, formatString);
+                m_EventShutdownAll = ObtainAccessableEvent(true, false, name);
             }
         }
         protected string GetName(string format)
@@ -529,14 +529,14 @@ namespace Sony.Utilities.VPM.SPMgr
             bool bRet = true;
             try
             {
-                string etrString;
-                Mutex createMutex;
-                etrString = GetName(OBSRV_APP_KEY_MUTEX_USER);
+                string mutexName;
+                Mutex mutex;
+                mutexName = GetName(OBSRV_APP_KEY_MUTEX_USER);
 
-                createMutex = Mutex.OpenExisting(etrString, MutexRights.Modify | MutexRights.Synchronize);
-                if (createMutex != null)
+                mutex = Mutex.OpenExisting(mutexName, MutexRights.Modify | MutexRights.Synchronize);
+                if (mutex != null)
                 {
-                    createMutex.Close();
+                    mutex.Close();
                     bRet = true;
                 }
                 else
@@ -564,14 +564,14 @@ namespace Sony.Utilities.VPM.SPMgr
             bool bRet = true;
             try
             {
-                string etrString;
-                Mutex createMutex;
-                etrString = GetName(OBSRV_APP_KEY_MUTEX_ALL);
+                string mutexName;
+                Mutex mutex;
+                mutexName = GetName(OBSRV_APP_KEY_MUTEX_ALL);
 
-                createMutex = Mutex.OpenExisting(etrString, MutexRights.Modify | MutexRights.Synchronize);
-                if (createMutex != null)
+                mutex = Mutex.OpenExisting(mutexName, MutexRights.Modify | MutexRights.Synchronize);
+                if (mutex != null)
                 {
-                    createMutex.Close();
+                    mutex.Close();
                     bRet = true;
                 }
                 else
@@ -599,14 +599,14 @@ namespace Sony.Utilities.VPM.SPMgr
             bool bRet = false;
             if (enable)
             {
-                string formatString;
+                string name;
 
                 if (m_MutexUser == null)
                 {
-                    formatString = GetName(OBSRV_APP_KEY_MUTEX_USER);
-                    if (!formatString.Equals(string.Empty))
+                    name = GetName(OBSRV_APP_KEY_MUTEX_USER);
+                    if (!name.Equals(string.Empty))
                     {
-                        m_MutexUser = ObtainAccessableMutex(false, formatString);
+                        m_MutexUser = ObtainAccessableMutex(false, name);
                     }
                 }
                 if (m_MutexUser != null)
@@ -623,10 +623,10 @@ namespace Sony.Utilities.VPM.SPMgr
                 }
                 if (m_MutexAll == null)
                 {
-                    formatString = GetName(OBSRV_APP_KEY_MUTEX_ALL);
-                    if (!formatString.Equals(string.Empty))
+                    name = GetName(OBSRV_APP_KEY_MUTEX_ALL);
+                    if (!name.Equals(string.Empty))
                     {
-                        m_MutexAll = ObtainAccessableMutex(false, formatString);
+                        m_MutexAll = ObtainAccessableMutex(false, name);
                     }
                 }
                 if (m_MutexAll != null)
