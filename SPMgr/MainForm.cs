@@ -249,7 +249,7 @@ namespace Sony.Utilities.VPM.SPMgr
             // input-language change request for this window.
             if (WM_INPUTLANGCHANGEREQUEST == m.Msg)
             {
-                m.Result = (IntPtr)0;
+                m.Result = IntPtr.Zero;
                 return;
             }
             // Any message with the registered id is consumed here and never reaches base.WndProc.
@@ -262,7 +262,7 @@ namespace Sony.Utilities.VPM.SPMgr
                     BravafenUtilsSingleton pWrapper = BravafenUtilsSingleton.Instance;
                     if (pWrapper != null)
                     {
-                        uint paraIn = (uint)((IntPtr)m.LParam).ToInt32();
+                        uint paraIn = (uint)m.LParam.ToInt32();
                         bool suRet = pWrapper.SuCallPowerSaving(SuPSDevTypeEnum.SuPSGeneric, SuPSCallTypeEnum.SuPBTNTypeGet, ref paraIn);
                         if (suRet)
                         {
@@ -299,7 +299,7 @@ namespace Sony.Utilities.VPM.SPMgr
                         string TipText = string.Empty;
                         // lParam carries the new bits per pixel. Only 16 and 32 have text; any
                         // other depth shows the title with empty text.
-                        switch ((int)((IntPtr)m.LParam))
+                        switch ((int)m.LParam)
                         {
                             case 16:
                                 {

@@ -131,15 +131,13 @@ namespace Sony.Utilities.VPM.SPMgr
             {
                 retStr = string.Format(format, m_AppKey);
             }
-            catch (FormatException Fe)
+            catch (FormatException)
             {
                 retStr = string.Empty;
-                string FormatErrMassage = Fe.Message;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 retStr = string.Empty;
-                string ErrMassage = e.Message;
             }
             return retStr;
         }
@@ -171,10 +169,9 @@ namespace Sony.Utilities.VPM.SPMgr
                 bRet = true;
 
             }
-            catch (ThreadStateException Te)
+            catch (ThreadStateException)
             {
                 bRet = false;
-                string exMessage = Te.Message;
             }
             return bRet;
         }
@@ -467,7 +464,7 @@ namespace Sony.Utilities.VPM.SPMgr
 
                 //ref http://msdn.microsoft.com/en-us/library/aa378853(VS.85).aspx
                 //Representing Security Descriptors as Text
-                bRes = InitializeSecurityDescriptor(out sd, (uint)1);
+                bRes = InitializeSecurityDescriptor(out sd, 1);
                 if (!bRes)
                 {
                     err = Marshal.GetLastWin32Error();
@@ -502,7 +499,7 @@ namespace Sony.Utilities.VPM.SPMgr
 
                 sa.lpSecurityDescriptor = psd;
 
-                hsa = Marshal.AllocHGlobal((IntPtr)Marshal.SizeOf(sa));
+                hsa = Marshal.AllocHGlobal(Marshal.SizeOf(sa));
 
                 Marshal.StructureToPtr(sa, hsa, false);
 
@@ -544,18 +541,15 @@ namespace Sony.Utilities.VPM.SPMgr
                     bRet = false;
                 }
             }
-            catch (System.Threading.WaitHandleCannotBeOpenedException Hex)
+            catch (System.Threading.WaitHandleCannotBeOpenedException)
             {
-                string WaitHeException = Hex.Message;
                 bRet = false;
             }
-            catch (UnauthorizedAccessException Ue)
+            catch (UnauthorizedAccessException)
             {
-                string UnauthorizedException = Ue.Message;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string Exception = ex.Message;
             }
             return bRet;
         }
@@ -579,18 +573,15 @@ namespace Sony.Utilities.VPM.SPMgr
                     bRet = false;
                 }
             }
-            catch (System.Threading.WaitHandleCannotBeOpenedException Hex)
+            catch (System.Threading.WaitHandleCannotBeOpenedException)
             {
-                string WaitHeException = Hex.Message;
                 bRet = false;
             }
-            catch (UnauthorizedAccessException Ue)
+            catch (UnauthorizedAccessException)
             {
-                string UnauthorizedException = Ue.Message;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string Exception = ex.Message;
             }
             return bRet;
         }

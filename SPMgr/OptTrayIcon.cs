@@ -125,7 +125,7 @@ namespace Sony.Utilities.VPM.SPMgr
 
             // optNotifyIcon
             m_OptNotifyIcon.ContextMenu = m_OptCcontextMenu;
-            m_OptNotifyIcon.Icon = m_PowerOnIcon; ;
+            m_OptNotifyIcon.Icon = m_PowerOnIcon;
             // The icon is made visible here only if the desktop shell is already up. Otherwise the
             // timer ticks make it visible later.
             m_OptNotifyIcon.Text = ResourceLoader.GetString("IDS_TRAYICON_OPT_TIPON");

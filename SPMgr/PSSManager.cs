@@ -237,7 +237,7 @@ namespace Sony.Utilities.VPM.SPMgr
                 CommandResult cr = ce.LastCmdResult;
                 // Optical results only update the tray icon; popup results post message 0x04C9 to
                 // the main form with 32 for a warning and 16 for an inform.
-                switch ((CommandResult)cr)
+                switch (cr)
                 {
                     case CommandResult.SRESULT_OPT_ON:
                     case CommandResult.SRESULT_OPT_OFF:
@@ -349,7 +349,7 @@ namespace Sony.Utilities.VPM.SPMgr
 
         static bool IsSupportLAN()
         {
-            uint netSupported = (uint)0;
+            uint netSupported = 0;
             bool ret = false;
             BravafenUtilsSingleton pWrapper = BravafenUtilsSingleton.Instance;
             if (null != pWrapper && pWrapper.SuCallPowerSaving(
