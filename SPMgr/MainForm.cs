@@ -525,11 +525,11 @@ namespace Sony.Utilities.VPM.SPMgr
         const int SUVPM_PROCESSING_WM = 306;
         const int DISABLED_DEVICES_REMIND_MACHINE_ID = 19763;
 
-        const uint PBT_EVENT_POWERSTATUSCHANGE = 1;
+        internal const uint PBT_EVENT_POWERSTATUSCHANGE = 1;
         const uint PBT_EVENT_BPP_CHANGE = 4;
         const uint PBT_EVENT_SESSIONCONNECT = 8;
         const uint PBT_EVENT_RESUMESUSPEND = 16;
-        const uint PBT_EVENT_POWEREVENTNOTIFY = 32;
+        internal const uint PBT_EVENT_POWEREVENTNOTIFY = 32;
         const uint PBT_EVENT_WLANBUTTON = 128;
 
         const int NOTIFY_CDINSTALL = 4;

@@ -189,7 +189,7 @@ namespace Sony.Utilities.VPM.SPMgr
                     // command runs without asking.
                     if (m_DamModle.GetCommonSetting("ShowOpticalDlg", ref value) && value.Equals("0"))
                     {
-                        RefreshActiveScheme(32u, de.CmdFlag);
+                        RefreshActiveScheme(MainForm.PBT_EVENT_POWEREVENTNOTIFY, de.CmdFlag);
                         return;
                     }
                     else
@@ -210,14 +210,14 @@ namespace Sony.Utilities.VPM.SPMgr
                             {
                                 m_DamModle.SetCommonSetting("ShowOpticalDlg", "0");
                             }
-                            RefreshActiveScheme(32u, de.CmdFlag);
+                            RefreshActiveScheme(MainForm.PBT_EVENT_POWEREVENTNOTIFY, de.CmdFlag);
                         }
 
                     }
                 }
                 else
                 {
-                    RefreshActiveScheme(32u, de.CmdFlag);
+                    RefreshActiveScheme(MainForm.PBT_EVENT_POWEREVENTNOTIFY, de.CmdFlag);
                 }
             }
         }
@@ -296,14 +296,14 @@ namespace Sony.Utilities.VPM.SPMgr
             uint ps = PowerAPIs.GetPowerStatus();
             // Status 0 is treated as unreadable and stops everything. For power-source events
             // (cmdEvent 1) an unchanged status is a duplicate notification and is skipped.
-            if (ps == 0 || (cmdEvent == 1u && ps == m_PowerStatus))
+            if (ps == 0 || (cmdEvent == MainForm.PBT_EVENT_POWERSTATUSCHANGE && ps == m_PowerStatus))
             {
                 return;
             }
 
             // Stored before the initialisation check, so the baseline stays current even while SPM
             // is disabled.
-            if (cmdEvent == 1u)
+            if (cmdEvent == MainForm.PBT_EVENT_POWERSTATUSCHANGE)
             {
                 m_PowerStatus = ps;
             }
