@@ -324,8 +324,8 @@ namespace Sony.Utilities.VPM.SPMgr
                         // never reach base.WndProc either way.
                         if (PSSManager.OPTExisted)
                         {
-                            int pbtState = 0;
-                            short unitMask = 0;
+                            int deviceType = 0;
+                            short volumeFlags = 0;
                             switch ((int)m.WParam)
                             {
                                 // 0x8000 is DBT_DEVICEARRIVAL and 0x8004 is
@@ -335,14 +335,14 @@ namespace Sony.Utilities.VPM.SPMgr
                                     {
                                         try
                                         {
-                                            pbtState = Marshal.ReadInt32(m.LParam, Marshal.SizeOf(typeof(int)));
-                                            if (pbtState == DBT_DEVTYP_VOLUME)
+                                            deviceType = Marshal.ReadInt32(m.LParam, Marshal.SizeOf(typeof(int)));
+                                            if (deviceType == DBT_DEVTYP_VOLUME)
                                             {
                                                 // Offset 16 (4 × sizeof(int)) is dbcv_flags of
                                                 // DEV_BROADCAST_VOLUME. DBTF_MEDIA set there means
                                                 // the media changed, not the drive itself.
-                                                unitMask = Marshal.ReadInt16(m.LParam, 4 * Marshal.SizeOf(typeof(int)));
-                                                if ((unitMask & DBTF_MEDIA) > 0)
+                                                volumeFlags = Marshal.ReadInt16(m.LParam, 4 * Marshal.SizeOf(typeof(int)));
+                                                if ((volumeFlags & DBTF_MEDIA) > 0)
                                                 {
                                                     PSSManager.RefreshActiveScheme(PBT_EVENT_POWEREVENTNOTIFY, NOTIFY_CDINSTALL);
                                                 }
@@ -357,11 +357,11 @@ namespace Sony.Utilities.VPM.SPMgr
                                     {
                                         try
                                         {
-                                            pbtState = Marshal.ReadInt32(m.LParam, Marshal.SizeOf(typeof(int)));
-                                            if (pbtState == DBT_DEVTYP_VOLUME)
+                                            deviceType = Marshal.ReadInt32(m.LParam, Marshal.SizeOf(typeof(int)));
+                                            if (deviceType == DBT_DEVTYP_VOLUME)
                                             {
-                                                unitMask = Marshal.ReadInt16(m.LParam, 4 * Marshal.SizeOf(typeof(int)));
-                                                if ((unitMask & DBTF_MEDIA) > 0)
+                                                volumeFlags = Marshal.ReadInt16(m.LParam, 4 * Marshal.SizeOf(typeof(int)));
+                                                if ((volumeFlags & DBTF_MEDIA) > 0)
                                                 {
                                                     PSSManager.RefreshActiveScheme(PBT_EVENT_POWEREVENTNOTIFY, NOTIFY_CDREMOVE);
                                                 }
